@@ -251,14 +251,19 @@ namespace CustomActions
         {
             try
             {
-                // Any error, for example access denied or a process already gone, silently ends
-                // the whole loop, so the remaining names are skipped. The action always reports
-                // Success.
+                // A process that is already gone, or that may not be ended (access denied), is
+                // skipped and the others are still ended. The action always reports Success.
                 foreach (var pname in pnames)
                 {                    
                     foreach (var process in Process.GetProcessesByName(pname))
                     {                       
-                        process.Kill();
+                        try
+                        {
+                            process.Kill();
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
                 }
             }
