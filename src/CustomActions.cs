@@ -66,13 +66,13 @@ namespace CustomActions
 
         private static ActionResult RemoveOld(string guid)
         {
-            string pname = "";
+            string uninstallString = "";
             // The presence of an UninstallString under HKLM is what marks the product as
             // installed. An empty value counts as not installed.
-            object PN = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" +guid , "UninstallString", "");
-            if (PN != null) pname = (string)PN;
+            object value = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" +guid , "UninstallString", "");
+            if (value != null) uninstallString = (string)value;
             
-            while (pname.Length > 0)
+            while (uninstallString.Length > 0)
             {
                 DialogResult dialogResult = MessageBox.Show("Old Jaltazo version found, in order to continue you must uninstall it. Do You want to do it now?", "Old Jaltazo Version found", MessageBoxButtons.YesNo, MessageBoxIcon.Error);
                 if(dialogResult == DialogResult.No)
@@ -84,9 +84,9 @@ namespace CustomActions
                 proc = Process.Start(new ProcessStartInfo(path) { Arguments = "/passive /x " + guid});
                 proc.WaitForExit();
 
-                PN = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + guid, "UninstallString", "");
-                pname = "";
-                if (PN != null) pname = (string)PN;
+                value = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + guid, "UninstallString", "");
+                uninstallString = "";
+                if (value != null) uninstallString = (string)value;
             }
             return ActionResult.Success;
         }
